@@ -1,0 +1,9 @@
+using System;
+
+namespace TempReportCore
+{
+  public class CorruptedLogException : Exception
+  {
+    public CorruptedLogException(String message) : base(message) { }
+  }
+}

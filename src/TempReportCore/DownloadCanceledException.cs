@@ -1,0 +1,9 @@
+using System;
+
+namespace TempReportCore
+{
+  public class DownloadCanceledException : Exception
+  {
+    public DownloadCanceledException() { }
+  }
+}
