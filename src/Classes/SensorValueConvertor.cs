@@ -60,14 +60,13 @@ namespace Classes
 			case DataFormat.TEMP16_M202_P453:
 				if(rawValue == 0)
 					return -273.15f; // calibrated 0 point
-				// rawValue is uint, so below 20200 the subtraction wraps before the division and
-				// gives a huge positive value instead of a negative one.
-				return ((rawValue - 20200) / 100d);
+				// 0.01 steps from -202; the double literal keeps the subtraction signed below 0 °C.
+				return ((rawValue - 20200d) / 100d);
 			case DataFormat.TEMP15_M202_P453:
 				if (rawValue == 0)
 					return -273.15f; // calibrated 0 point
-				// Same unsigned wrap applies when rawValue*2 is below 20200.
-				return ((rawValue * 2 - 20200) / 100d);
+				// 0.02 steps from -202, signed like the format above.
+				return ((rawValue * 2 - 20200d) / 100d);
 			case DataFormat.TEMP_M202_P207:
 				if (rawValue == 0x7FFE)
 					return -273.15f;

@@ -5,9 +5,8 @@ using System.Text;
 using ZenlaVo.Lib;
 using TempReport.API;
 using nanoFox;
-using TempReport.API.Classes;
+using Classes;
 using System.IO;
-using MQTT;
 using Json = Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -115,8 +114,8 @@ namespace TempReportCore
         /// <param name="data">readed pages</param>
         public DataLog(List<byte[]> data, bool skipSpecialMessage, out int processedPages)
         {
-            // Ends as the zero-based page index of the last data message, counting only non-null
-            // pages; stays 0 if there are none.
+            // Ends as the number of pages up to the one holding the last data message, counting
+            // only non-null pages; stays 0 if there are none.
             processedPages = 0;
             int index = -1;
             foreach (var message in getMessages(data))
@@ -302,7 +301,7 @@ namespace TempReportCore
                     // Updated per data message, so a throw later on leaves no partial count
                     // visible to the caller; the out value is only set when the constructor
                     // finishes.
-                    processedPages = m.pageNumber;
+                    processedPages = m.pageNumber + 1;
                 }
             }
         }

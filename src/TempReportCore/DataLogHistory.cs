@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 
 using TempReport.API.PlugIns;
-using TempReport.API.DeviceManager;
 
 namespace TempReportCore
 {

@@ -541,7 +541,7 @@ namespace TempReportCore
         client.ReceiveTimeout = 10000;
         client.SendTimeout = 6000;
 
-        dataToSend = EncodeMessage(dataToSend);
+        dataToSend = StaticIPGatewayFactory.EncodeMessage(dataToSend);
 
         TCPLog.Write("Sending message ... " + dataToSend.Count + " bytes : " + EthernetGatewayFactory.ToHexString(dataToSend.ToArray(), dataToSend.Count));
 

@@ -1,12 +1,12 @@
 using System;
 using System.Text;
-using TempReportCore.Classes;
+using Classes;
 
 namespace TempReportCore
 {
   public static class Extensions
   {
-    public static int MeasurementPeriodToSeconds(MeasurementPeriod period)
+    public static int MeasurementPeriodToSeconds(this MeasurementPeriod period)
     {
       switch (period)
       {
@@ -47,7 +47,7 @@ namespace TempReportCore
       }
     }
 
-    public static String ToHexString(byte[] array) { return ToHexString(array, false); }
+    public static String ToHexString(this byte[] array) { return ToHexString(array, false); }
 
     public static String ToHexString(byte[] array, bool isWithSpace)
     {

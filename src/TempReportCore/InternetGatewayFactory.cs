@@ -126,14 +126,16 @@ namespace TempReportCore
 							PrivateMessageTopic = "zenlavo_cloud/private/" + CloudClientID;
 							clientSub = new MqttClient(MQTT_SERVER);
 							clientSub.MqttMsgPublishReceived += EventPublished;
-							clientSub.Subscribe(new string[] {
-								"zenlavo_cloud/public/+",
-								"zenlavo_cloud/ping/+",
-								PrivateMessageTopic + "/+" }, new byte[] { 2, 2, 2 });
 						}
 					}
 					else if (!clientSub.IsConnected)
+					{
 						clientSub.Connect(CloudClientID);
+						clientSub.Subscribe(new string[] {
+								"zenlavo_cloud/public/+",
+								"zenlavo_cloud/ping/+",
+								PrivateMessageTopic + "/+" }, new byte[] { 2, 2, 2 });
+					}
 
 					Thread.Sleep(100);
 				}
@@ -157,7 +159,7 @@ namespace TempReportCore
 						if (!e.Retain)
 							lastPing = DateTime.UtcNow;
 
-						var mac = e.Topic.Substring(16);
+						var mac = e.Topic.Substring("zenlavo_cloud/ping/".Length);
 						lock (gateways)
 						{
 							if (gateways.ContainsKey(mac))

@@ -385,7 +385,7 @@ namespace TempReportCore
         /// Reverses EncodeMessage's byte stuffing. The result still carries the trailing two CRC
         /// bytes.
         /// </summary>
-        private static List<byte> DecodeMessage(List<byte> currentMessage)
+        public static List<byte> DecodeMessage(List<byte> currentMessage)
         {
             List<byte> decodedMessage = new List<byte>();
             List<byte>.Enumerator enumerator = currentMessage.GetEnumerator();

@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using TempReportCore;
 using TempReportCore.UnitTests;
+using Crc32 = Force.Crc32.Crc32Algorithm;
 
 namespace ZenlaVo.Lib
 {
