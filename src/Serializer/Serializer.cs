@@ -46,6 +46,13 @@ namespace Serializer
 
 		static readonly DateTime Epoch2001 = new DateTime (2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
+		/// <summary>
+		/// Bytes of the big-endian integer codings.
+		/// </summary>
+		static readonly Dictionary<Coding, int> IntegerWidth = new Dictionary<Coding, int> {
+			{ Coding.Byte, 1 }, { Coding.Integer2, 2 }, { Coding.Integer3, 3 }, { Coding.Integer4, 4 }
+		};
+
 		class Field
 		{
 			public PropertyInfo Property;
@@ -118,16 +125,10 @@ namespace Serializer
 		{
 			switch (field.Type.Coding) {
 			case Coding.Byte:
-				WriteInteger ((ulong)Convert.ToInt64 (value), 1, result);
-				break;
 			case Coding.Integer2:
-				WriteInteger ((ulong)Convert.ToInt64 (value), 2, result);
-				break;
 			case Coding.Integer3:
-				WriteInteger ((ulong)Convert.ToInt64 (value), 3, result);
-				break;
 			case Coding.Integer4:
-				WriteInteger ((ulong)Convert.ToInt64 (value), 4, result);
+				WriteInteger ((ulong)Convert.ToInt64 (value), IntegerWidth [field.Type.Coding], result);
 				break;
 			case Coding.LengthAndBytes:
 				var array = (Array)value ?? new byte[0];
@@ -214,13 +215,10 @@ namespace Serializer
 			Type type = field.Property.PropertyType;
 			switch (field.Type.Coding) {
 			case Coding.Byte:
-				return ToPropertyType (type, ReadInteger (data, ref pos, 1, field));
 			case Coding.Integer2:
-				return ToPropertyType (type, ReadInteger (data, ref pos, 2, field));
 			case Coding.Integer3:
-				return ToPropertyType (type, ReadInteger (data, ref pos, 3, field));
 			case Coding.Integer4:
-				return ToPropertyType (type, ReadInteger (data, ref pos, 4, field));
+				return ToPropertyType (type, ReadInteger (data, ref pos, IntegerWidth [field.Type.Coding], field));
 			case Coding.LengthAndBytes:
 				int length = (int)ReadInteger (data, ref pos, 1, field);
 				var array = Array.CreateInstance (type.GetElementType (), length);

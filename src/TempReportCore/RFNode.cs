@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using TempReport.API.PlugIns;
 using ZenlaVo.Lib;
 
@@ -10,11 +11,21 @@ namespace TempReportCore
     /// </summary>
     public class RFNode
     {
-        public uint SerialNumber { get; private set; }
+        private readonly uint serialNumber;
 
         public RFNode(uint serial)
         {
-            SerialNumber = serial;
+            serialNumber = serial;
+        }
+
+        string Value([CallerMemberName] string name = null)
+        {
+            return Database.getNodeValue(serialNumber, name);
+        }
+
+        void SetValue(string value, [CallerMemberName] string name = null)
+        {
+            Database.setNodeValue(serialNumber, name, value);
         }
 
         public int LowBatteryState
@@ -22,45 +33,45 @@ namespace TempReportCore
             get
             {
                 int value;
-                return int.TryParse(Database.getNodeValue(SerialNumber, "LowBatteryState"), out value) ? value : 0;
+                return int.TryParse(Value(), out value) ? value : 0;
             }
-            set { Database.setNodeValue(SerialNumber, "LowBatteryState", value.ToString()); }
+            set { SetValue(value.ToString()); }
         }
 
         public string Location
         {
-            get { return Database.getNodeValue(SerialNumber, "Location"); }
-            set { Database.setNodeValue(SerialNumber, "Location", value); }
+            get { return Value(); }
+            set { SetValue(value); }
         }
 
         public string MissionComment
         {
-            get { return Database.getNodeValue(SerialNumber, "MissionComment"); }
-            set { Database.setNodeValue(SerialNumber, "MissionComment", value); }
+            get { return Value(); }
+            set { SetValue(value); }
         }
 
         public string Password0Comment
         {
-            get { return Database.getNodeValue(SerialNumber, "Password0Comment"); }
-            set { Database.setNodeValue(SerialNumber, "Password0Comment", value); }
+            get { return Value(); }
+            set { SetValue(value); }
         }
 
         public string Password1Comment
         {
-            get { return Database.getNodeValue(SerialNumber, "Password1Comment"); }
-            set { Database.setNodeValue(SerialNumber, "Password1Comment", value); }
+            get { return Value(); }
+            set { SetValue(value); }
         }
 
         public string Password2Comment
         {
-            get { return Database.getNodeValue(SerialNumber, "Password2Comment"); }
-            set { Database.setNodeValue(SerialNumber, "Password2Comment", value); }
+            get { return Value(); }
+            set { SetValue(value); }
         }
 
         public string Password3Comment
         {
-            get { return Database.getNodeValue(SerialNumber, "Password3Comment"); }
-            set { Database.setNodeValue(SerialNumber, "Password3Comment", value); }
+            get { return Value(); }
+            set { SetValue(value); }
         }
 
         /// <summary>
@@ -70,23 +81,23 @@ namespace TempReportCore
         {
             get
             {
-                string hex = Database.getNodeValue(SerialNumber, "AlarmTask");
+                string hex = Value();
                 if (hex == null) return null;
                 return Classes.SerializedStuct.fromBytes<Classes.AlarmTasks>(Utilities.StringToByteArray(hex), 0);
             }
-            set { Database.setNodeValue(SerialNumber, "AlarmTask", value == null ? null : value.ToBytes().ToHexString()); }
+            set { SetValue(value == null ? null : value.ToBytes().ToHexString()); }
         }
 
         public DateTime? MissionTimeStamp
         {
-            get { return Database.getNodeDateValue(SerialNumber, "MissionTimeStamp"); }
-            set { Database.setNodeValue(SerialNumber, "MissionTimeStamp", value); }
+            get { return Database.getNodeDateValue(serialNumber, nameof(MissionTimeStamp)); }
+            set { Database.setNodeValue(serialNumber, nameof(MissionTimeStamp), value); }
         }
 
         public DateTime? SecurityTimestampBatch
         {
-            get { return Database.getNodeDateValue(SerialNumber, "SecurityTimestampBatch"); }
-            set { Database.setNodeValue(SerialNumber, "SecurityTimestampBatch", value); }
+            get { return Database.getNodeDateValue(serialNumber, nameof(SecurityTimestampBatch)); }
+            set { Database.setNodeValue(serialNumber, nameof(SecurityTimestampBatch), value); }
         }
 
         /// <summary>

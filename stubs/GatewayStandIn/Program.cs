@@ -148,10 +148,8 @@ static class Program
         }
     }
 
-    static void ServeTcp()
+    static void ServeTcp(TcpListener listener)
     {
-        var listener = new TcpListener(IPAddress.Loopback, DataPort);
-        listener.Start();
         while (true)
         {
             TcpClient client = listener.AcceptTcpClient();
@@ -190,7 +188,9 @@ static class Program
 
         if (mode == "lan" || mode == "static")
         {
-            new Thread(ServeTcp) { IsBackground = true }.Start();
+            var listener = new TcpListener(IPAddress.Loopback, DataPort);
+            listener.Start();
+            new Thread(() => ServeTcp(listener)) { IsBackground = true }.Start();
             if (mode == "lan")
             {
                 var udp = new UdpClient();

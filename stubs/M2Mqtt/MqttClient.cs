@@ -227,7 +227,7 @@ namespace uPLibrary.Networking.M2Mqtt
                     }
                     var payload = new byte[body.Length - pos];
                     Array.Copy(body, pos, payload, 0, payload.Length);
-                    var message = new MqttMsgPublishEventArgs(topic, payload, qos, (header & 0x01) != 0);
+                    var message = new MqttMsgPublishEventArgs(topic, payload, (header & 0x01) != 0);
                     if (qos == 2)
                     {
                         // Delivered once, when the broker releases it.

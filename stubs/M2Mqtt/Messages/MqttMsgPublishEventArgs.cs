@@ -10,14 +10,12 @@ namespace uPLibrary.Networking.M2Mqtt.Messages
     {
         public string Topic { get; private set; }
         public byte[] Message { get; private set; }
-        public byte QosLevel { get; private set; }
         public bool Retain { get; private set; }
 
-        public MqttMsgPublishEventArgs(string topic, byte[] message, byte qosLevel, bool retain)
+        public MqttMsgPublishEventArgs(string topic, byte[] message, bool retain)
         {
             Topic = topic;
             Message = message;
-            QosLevel = qosLevel;
             Retain = retain;
         }
     }
