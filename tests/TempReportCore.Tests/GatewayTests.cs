@@ -22,7 +22,7 @@ namespace TempReportCore.Tests
         public const string LanMac = "0A0000000001", StaticMac = "0A0000000002", CloudMac = "0A0000000003";
         public const uint Node = 12345, OtherNode = 54321;
 
-        readonly Sandbox sandbox = new Sandbox();
+        readonly Sandbox sandbox = new Sandbox(StoreTests.SettingsKey);
         readonly string cloudUrl = Settings.CloudUrl;
 
         public GatewayFixture()

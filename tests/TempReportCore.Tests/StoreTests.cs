@@ -12,37 +12,37 @@ namespace TempReportCore.Tests
 {
     public class StoreTests
     {
-        const string SettingsKey = "Software\\Temperature Technology\\RFComm\\Settings";
+        public const string SettingsKey = "Software\\Temperature Technology\\RFComm\\Settings";
         const uint Node = 4100001;
 
         [Fact]
         public void SettingsRoundTripAndKeepPasswordsProtected()
         {
-            string host = Settings.SMTPHost, password = Settings.SMTPPassword;
-            bool battery = Settings.IsShowBatteryState;
-            string sync = UserSettings.getString("LastCloudPagesSync");
-            try
+            using (new Sandbox(SettingsKey))
             {
-                Settings.SMTPHost = "mail.example";
-                Settings.IsShowBatteryState = !battery;
-                Settings.SMTPPassword = "s3cret";
-                UserSettings.set("LastCloudPagesSync", (string)null);
-                Assert.Equal("mail.example", Settings.SMTPHost);
-                Assert.Equal(!battery, Settings.IsShowBatteryState);
-                Assert.Equal(new DateTime(2001, 1, 1), Settings.LastCloudPagesSync);
-                Assert.Equal("s3cret", Settings.SMTPPassword);
-                using (var key = Registry.CurrentUser.OpenSubKey(SettingsKey))
-                    Assert.DoesNotContain("s3cret", (string)key.GetValue("SMTPPassword"));
-                var when = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc);
-                Settings.LastCloudPagesSync = when;
-                Assert.Equal(when, Settings.LastCloudPagesSync);
-            }
-            finally
-            {
-                Settings.SMTPHost = host;
-                Settings.SMTPPassword = password;
-                Settings.IsShowBatteryState = battery;
-                UserSettings.set("LastCloudPagesSync", sync);
+                string[] names = { "SMTPHost", "SMTPPassword", "IsShowBatteryState", "LastCloudPagesSync" };
+                string[] stored = Array.ConvertAll(names, n => UserSettings.getString(n));
+                bool battery = Settings.IsShowBatteryState;
+                try
+                {
+                    Settings.SMTPHost = "mail.example";
+                    Settings.IsShowBatteryState = !battery;
+                    Settings.SMTPPassword = "s3cret";
+                    UserSettings.set("LastCloudPagesSync", (string)null);
+                    Assert.Equal("mail.example", Settings.SMTPHost);
+                    Assert.Equal(!battery, Settings.IsShowBatteryState);
+                    Assert.Equal(new DateTime(2001, 1, 1), Settings.LastCloudPagesSync);
+                    Assert.Equal("s3cret", Settings.SMTPPassword);
+                    using (var key = Registry.CurrentUser.OpenSubKey(SettingsKey))
+                        Assert.DoesNotContain("s3cret", (string)key.GetValue("SMTPPassword"));
+                    var when = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc);
+                    Settings.LastCloudPagesSync = when;
+                    Assert.Equal(when, Settings.LastCloudPagesSync);
+                }
+                finally
+                {
+                    for (int i = 0; i < names.Length; i++) UserSettings.set(names[i], stored[i]);
+                }
             }
         }
 
