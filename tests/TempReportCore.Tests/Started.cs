@@ -50,6 +50,7 @@ namespace TempReportCore.Tests
         public static Started PseudoTerminal(string device, string otherEnd)
         {
             var socat = new Started("socat", string.Format("PTY,link={0},raw,echo=0 PTY,link={1},raw,echo=0", device, otherEnd));
+            socat.files.AddRange(new[] { device, otherEnd });
             if (!Until(() => File.Exists(device) && File.Exists(otherEnd), 10000)) throw new Exception("socat made no pseudo-terminal");
             return socat;
         }
