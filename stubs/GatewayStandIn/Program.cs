@@ -72,7 +72,7 @@ static class Program
         var result = new List<List<byte>>();
         lock (locker)
         {
-            while (prompts.Count > 0) result.Add(new List<byte>() { 0x00, (byte)'K' }.Concat(prompts.Dequeue()).ToList());
+            while (prompts.Count > 0) result.Add(PromptMessage(prompts.Dequeue()));
             byte command = request[1];
             byte[] entry = new byte[] { 0x00 };
             List<byte[]> list;
@@ -94,6 +94,14 @@ static class Program
             Console.WriteLine("request {0}: status {1:X2}, {2} payload bytes", BitConverter.ToString(request.ToArray()), entry[0], entry.Length - 1);
         }
         return result;
+    }
+
+    /// <summary>
+    /// A prompt as the gateway frames it: a zero byte and 'K' before the prompt itself.
+    /// </summary>
+    static List<byte> PromptMessage(byte[] prompt)
+    {
+        return new List<byte>() { 0x00, (byte)'K' }.Concat(prompt).ToList();
     }
 
     static byte[] Frame(List<byte> message)
@@ -198,7 +206,7 @@ static class Program
                 Every(2000, () => udp.Send(ping, ping.Length, "127.0.0.1", PingPort));
                 sendPrompt = prompt =>
                 {
-                    byte[] frame = Frame(new List<byte>() { 0x00, (byte)'K' }.Concat(prompt).ToList());
+                    byte[] frame = Frame(PromptMessage(prompt));
                     udp.Send(frame, frame.Length, "127.0.0.1", PromtPort);
                 };
             }
@@ -231,7 +239,7 @@ static class Program
             var input = new FileStream(args[2], FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
             var device = new FileStream(args[2], FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             new Thread(() => ReadFrames(input, request => Write(device, Serve(request)))) { IsBackground = true }.Start();
-            sendPrompt = prompt => Write(device, new List<List<byte>>() { new List<byte>() { 0x00, (byte)'K' }.Concat(prompt).ToList() });
+            sendPrompt = prompt => Write(device, new List<List<byte>>() { PromptMessage(prompt) });
         }
         else
         {
