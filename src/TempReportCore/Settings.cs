@@ -33,8 +33,9 @@ namespace TempReportCore
 
         public static string MQTTPassword
         {
-            get { return UserSettings.getString("MQTTPassword"); }
-            set { UserSettings.set("MQTTPassword", value); }
+            // Protected like SMTPPassword: the getter and setter agree on passwordProtection.
+            get { return UserSettings.getString("MQTTPassword", passwordProtection: true); }
+            set { UserSettings.set("MQTTPassword", value, passwordProtection: true); }
         }
 
         public static string MQTTHost

@@ -20,7 +20,7 @@ namespace TempReportCore.Tests
         {
             using (new Sandbox(SettingsKey))
             {
-                string[] names = { "SMTPHost", "SMTPPassword", "IsShowBatteryState", "LastCloudPagesSync" };
+                string[] names = { "SMTPHost", "SMTPPassword", "MQTTPassword", "IsShowBatteryState", "LastCloudPagesSync" };
                 string[] stored = Array.ConvertAll(names, n => UserSettings.getString(n));
                 bool battery = Settings.IsShowBatteryState;
                 try
@@ -28,13 +28,18 @@ namespace TempReportCore.Tests
                     Settings.SMTPHost = "mail.example";
                     Settings.IsShowBatteryState = !battery;
                     Settings.SMTPPassword = "s3cret";
+                    Settings.MQTTPassword = "br0ker";
                     UserSettings.set("LastCloudPagesSync", (string)null);
                     Assert.Equal("mail.example", Settings.SMTPHost);
                     Assert.Equal(!battery, Settings.IsShowBatteryState);
                     Assert.Equal(new DateTime(2001, 1, 1), Settings.LastCloudPagesSync);
                     Assert.Equal("s3cret", Settings.SMTPPassword);
+                    Assert.Equal("br0ker", Settings.MQTTPassword);
                     using (var key = Registry.CurrentUser.OpenSubKey(SettingsKey))
+                    {
                         Assert.DoesNotContain("s3cret", (string)key.GetValue("SMTPPassword"));
+                        Assert.DoesNotContain("br0ker", (string)key.GetValue("MQTTPassword"));
+                    }
                     var when = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc);
                     Settings.LastCloudPagesSync = when;
                     Assert.Equal(when, Settings.LastCloudPagesSync);
