@@ -431,14 +431,15 @@ namespace TempReportCore
 
       var en = data.GetEnumerator();
       en.MoveNext();
+      bool hasNext;
 
       while (true)
       {
         switch (en.Current)
         {
           case (byte)27:
-            en.MoveNext();
-            if (en.Current == 27)
+            hasNext = en.MoveNext();
+            if (hasNext && en.Current == 27)
             {
               encoded.Add(27);
               encoded.Add(5);
@@ -447,12 +448,12 @@ namespace TempReportCore
             {
               encoded.Add(27);
               encoded.Add(4);
-              continue;
+              if (hasNext) continue;
             }
             break;
           case (byte)43:
-            en.MoveNext();
-            if (en.Current == 43)
+            hasNext = en.MoveNext();
+            if (hasNext && en.Current == 43)
             {
               encoded.Add(27);
               encoded.Add(7);
@@ -461,7 +462,7 @@ namespace TempReportCore
             {
               encoded.Add(27);
               encoded.Add(6);
-              continue;
+              if (hasNext) continue;
             }
             break;
           default:

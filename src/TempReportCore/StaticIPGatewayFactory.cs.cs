@@ -223,10 +223,11 @@ namespace TempReportCore
                     {
                         if (!wh.WaitOne(TimeSpan.FromMilliseconds(timeout), false))
                         {
-                            // EndConnect on an unfinished connect can block or throw. Either way
-                            // the catch below turns it into false.
-                            tcp.EndConnect(ar);
+                            // The connect has not finished: closing ends it without waiting for
+                            // the OS timeout, and the catch below turns this into false. The wait
+                            // lets the ended connect signal its handle before finally closes it.
                             tcp.Close();
+                            wh.WaitOne(TimeSpan.FromMilliseconds(timeout), false);
                             throw new SocketException();
                         }
 
@@ -336,8 +337,10 @@ namespace TempReportCore
         }
 
         /// <summary>
-        /// Removes dynamic entries whose last ping is older than 20 seconds. Because the listener
-        /// refreshes roughly every 10 seconds, a gateway survives one missed pass but not two.
+        /// Removes dynamic entries whose last ping is older than 60 seconds, the window IsAvailable
+        /// allows, so it removes only gateways that IsAvailable already reports as gone. A listener
+        /// pass takes 10 seconds, 5 more for each gateway that does not answer and 20 more after an
+        /// error.
         /// </summary>
         private void ManagerWorker()
         {
@@ -354,7 +357,7 @@ namespace TempReportCore
                         // nothing.
                         foreach (KeyValuePair<string, GatewayInfo> kv in gateways.Values)
                         {
-                            if (DateTime.Now.Subtract(kv.Value.LastPing).TotalMilliseconds > 20000)
+                            if (DateTime.Now.Subtract(kv.Value.LastPing).TotalMilliseconds > 60000)
                             {
                                 removed = true;
                                 gateways.Remove(kv.Key);

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Classes;
@@ -146,6 +149,54 @@ namespace TempReportCore.Tests
             }
         }
 
+        /// <summary>A listener on the gateway port whose backlog is full, so a connect gets no answer.</summary>
+        static Socket[] DoesNotAnswer(string address)
+        {
+            var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listener.Bind(new IPEndPoint(IPAddress.Parse(address), StaticIPGatewayFactory.DataPort));
+            listener.Listen(0);
+            var fillers = Enumerable.Range(0, 2).Select(i => new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { Blocking = false }).ToArray();
+            foreach (var filler in fillers)
+                try { filler.Connect(listener.LocalEndPoint); } catch (SocketException) { }
+            return fillers.Concat(new[] { listener }).ToArray();
+        }
+
+        [Fact]
+        public void AStaticIpGatewayStaysAvailableWhileOthersInTheListDoNotAnswer()
+        {
+            string[] silent = { "127.0.0.2", "127.0.0.3", "127.0.0.4", "127.0.0.5" };
+            var sockets = silent.SelectMany(DoesNotAnswer).ToList();
+            var answering = new TcpListener(IPAddress.Loopback, StaticIPGatewayFactory.DataPort);
+            answering.Start();
+            try
+            {
+                using (new Sandbox())
+                {
+                    var watch = Stopwatch.StartNew();
+                    Assert.False(StaticIPGatewayFactory.IsServerUp(silent[0], StaticIPGatewayFactory.DataPort, 500));
+                    Assert.True(watch.ElapsedMilliseconds < 5000, "the probe outlasts its timeout");
+
+                    var database = JObject.Parse(File.ReadAllText(Database.FilePath));
+                    database["Gateways"] = JArray.FromObject(new[] { "127.0.0.1" }.Concat(silent).Select((address, i) => new GatewayInfo() { MAC = "0B000000000" + i, Name = "static", IPAddress = address }));
+                    File.WriteAllText(Database.FilePath, database.ToString());
+                    var factory = new StaticIPGatewayFactory(message => { });
+                    Assert.True(Started.Until(() => factory.IsAvailable("0B0000000000"), 10000));
+                    // A pass waits 5 s for each silent gateway, then pauses 10 s: 30 s in all.
+                    watch.Restart();
+                    while (watch.ElapsedMilliseconds < 35000)
+                    {
+                        Assert.True(factory.IsAvailable("0B0000000000"), "gone after " + watch.ElapsedMilliseconds + " ms");
+                        Thread.Sleep(250);
+                    }
+                }
+            }
+            finally
+            {
+                answering.Stop();
+                foreach (var socket in sockets) socket.Close();
+            }
+        }
+
         [Fact]
         public void PromptsReachTheirNodesAndTheDatabase()
         {
@@ -203,6 +254,7 @@ namespace TempReportCore.Tests
                     while (request.Count < 16) request.Add(0);
                     while ((Usb3GatewayFactory.CalculateCRC(request, request.Count) & 0xFF) != last) request[6]++;
                     string sent = "request " + BitConverter.ToString(request.ToArray()) + ":";
+                    Assert.Equal(StaticIPGatewayFactory.EncodeMessage(request.ToList()), EthernetGatewayFactory.EncodeMessage(request.ToList()));
                     List<byte> answer = lan.SendMessage(GatewayFixture.LanMac, request);
                     Assert.NotNull(answer);
                     Assert.Equal(new byte[] { 0x52, 0x00 }, answer.Take(2));
