@@ -52,7 +52,8 @@ namespace Classes
 			case DataFormat.RHUM_0_100:
 				return ((float)rawValue / 10);
 			case DataFormat.VOLT_10mV:
-				return ((float)rawValue * 10);
+				// 10 mV steps, in volts as FormatValueText and the DTA unit show them: 330 gives 3.3.
+				return ((float)rawValue / 100);
 			case DataFormat.AC_CURR_0_10A:
 				return ((float)rawValue * 10);
 			case DataFormat.LIQUID_0_100:

@@ -357,7 +357,7 @@ namespace TempReportCore
                     bNext = r.ReadByte();
                     // Special messages end at a zero byte; 0x1B followed by 0x02 to 0x07 is an
                     // escape for bytes that cannot be written literally, and the held byte is
-                    // added one step late.
+                    // added one step late. A 0x1B held from an escape is data, not a new escape.
                     if (bLast == 0x1B && bNext == 0x01)
                     {
                         SpecialMessageInProgress = new SpecialMessage();
@@ -365,14 +365,22 @@ namespace TempReportCore
                         bLast = r.ReadByte();
                         if (bLast == 0)
                         {
-                            yield return SpecialMessageInProgress;
+                            // An empty special message carries nothing: read on to the next one.
+                            continue;
                         }
                         else
                         {
                             byte b3 = r.ReadByte();
+                            bool heldFromEscape = false;
                             while (b3 != 0)
                             {
-                                if (bLast == 0x1B && b3 == 0x02)
+                                if (heldFromEscape)
+                                {
+                                    SpecialMessageInProgress.Add(bLast);
+                                    bLast = b3;
+                                    heldFromEscape = false;
+                                }
+                                else if (bLast == 0x1B && b3 == 0x02)
                                     bLast = 0;
                                 else if (bLast == 0x1B && b3 == 0x03)
                                 {
@@ -380,9 +388,9 @@ namespace TempReportCore
                                     bLast = 0;
                                 }
                                 else if (bLast == 0x1B && b3 == 0x04)
-                                    bLast = 0x1B;
+                                { bLast = 0x1B; heldFromEscape = true; }
                                 else if (bLast == 0x1B && b3 == 0x05)
-                                { SpecialMessageInProgress.Add((byte)0x1B); bLast = 0x1B; }
+                                { SpecialMessageInProgress.Add((byte)0x1B); bLast = 0x1B; heldFromEscape = true; }
                                 else if (bLast == 0x1B && b3 == 0x06)
                                     bLast = 0x2B;
                                 else if (bLast == 0x1B && b3 == 0x07)
@@ -401,6 +409,8 @@ namespace TempReportCore
                     }
                     else
                     {
+                        // The record's offset in its page, for the errors below.
+                        position = r.Position - 2;
                         DataMessage dm = new DataMessage(pageCount);
                         dm.Add(bLast);
                         dm.Add(bNext);
@@ -663,6 +673,10 @@ namespace TempReportCore
                 Array.Copy(data, pos, result, 0, count);
                 pos += count;
                 return result;
+            }
+            public int Position
+            {
+                get { return pos; }
             }
             public bool IsEndOfStream
             {

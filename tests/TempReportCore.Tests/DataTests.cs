@@ -58,6 +58,8 @@ namespace TempReportCore.Tests
             Assert.Equal(T1.AddSeconds(-60), log.Sensor1LastMeasurementDate);
             Assert.Equal(T1, log.LastMeasurementDate);
             Assert.Equal(13 + 302, DataLog.GetAmountOfMeasurements(Log));
+            var afterAnEmptySpecialMessage = new DataLog(new List<byte[]>() { Page(1, new byte[] { 0x1B, 0x01, 0x00 }, Plain(Sensor.Sensor1, 1215)) }, false, out pages);
+            Assert.Equal(new double[] { 1215 }, afterAnEmptySpecialMessage.values[(int)Sensor.Sensor1]);
 
             var skipping = new DataLog(Log, true, out pages);
             Assert.Null(skipping.MissionStartDate);
@@ -142,6 +144,7 @@ namespace TempReportCore.Tests
             Assert.Equal(-273.15f, Converter.DecodeValue(DataFormat.TEMP_M202_P207, 0x8001));
             Assert.Equal("T 25.0°C", Converter.FormatValueText(DataFormat.TEMP_M100_P309, 1250));
             Assert.Equal("T -5.00°C", Converter.FormatValueText(DataFormat.TEMP16_M202_P453, 19700));
+            Assert.Equal("V 3.3V", Converter.FormatValueText(DataFormat.VOLT_10mV, 330));
         }
 
         public static IEnumerable<object[]> UtilitiesTests()
