@@ -644,8 +644,8 @@ namespace TempReportCore
                             // select max pid as start
                             uint start_pid = 0;
                             foreach (uint pid0 in np) if (pid0 > start_pid) start_pid = pid0;
-                            // decompose
-                            for (uint pid0 = start_pid; pid0 < pid; pid0++) np.Add(pid0);
+                            // decompose, from the page after the max pid already listed
+                            for (uint pid0 = np.Count == 0 ? 0 : start_pid + 1; pid0 < pid; pid0++) np.Add(pid0);
                             // store total count
                             if (pagesToDownload_init.ContainsKey(sid)) pagesToDownload_init[sid] = Math.Min(np.Count, 509);
                         }
@@ -756,7 +756,7 @@ namespace TempReportCore
                         }
                         if(!correct) throw new TimeoutException();
                     }
-                    else if (buff[1] == (byte)0xE3) throw new Exception("Dongle answer: Illegal parameters on "+request.ToString());
+                    else if (buff[1] == (byte)0xE3) throw new ArgumentException("Dongle answer: Illegal parameters on "+request.ToString());
                     else if(buff[1] != 0)
                     {
                         if (request is Classes.GetDatalogReportRequest)
@@ -786,6 +786,11 @@ namespace TempReportCore
                 }
                 catch (Gateway.LowBatteryException)
                 {
+                    throw;
+                }
+                catch (ArgumentException)
+                {
+                    // Illegal parameters: the dongle's own answer, which no retry changes.
                     throw;
                 }
                 catch (Exception)
