@@ -613,9 +613,8 @@ namespace TempReportCore
               else
               {
                 int length = decoded.Count;
-                UInt16 receivedCRC = USB3GatewayFactory.Usb3GatewayFactory.CalculateCRC(decoded, length - 2);
-                UInt16 calculatedCRC = (UInt16)(
-                  (0 << 0) +
+                UInt16 calculatedCRC = USB3GatewayFactory.Usb3GatewayFactory.CalculateCRC(decoded, length - 2);
+                UInt16 receivedCRC = (UInt16)(
                   (decoded[length - 2] << 8) +
                   (decoded[length - 1]));
 

@@ -221,7 +221,7 @@ namespace TempReportCore
 				var length = decodedMsg.Count;
 				var calculatedCRC = CalculateCRC(decodedMsg, length - 2);
 
-				var msgCRC = (UInt16)(0x0000 + ((UInt16)(decodedMsg[length - 2] << 8)) + decodedMsg[length - 1]);
+				var msgCRC = (UInt16)((decodedMsg[length - 2] << 8) + decodedMsg[length - 1]);
 
 				if (msgCRC == calculatedCRC)
 					promtHandler(decodedMsg);

@@ -663,7 +663,7 @@ namespace TempReportCore
                             // trailing CRC bytes.
                             ushort crcCalculated = Usb3GatewayFactory.CalculateCRC(data, dataLength - 2);
 
-                            ushort crcContained = (ushort)((0x0000) | (ushort)(data[dataLength - 2] << 8) | (data[dataLength - 1]));
+                            ushort crcContained = (ushort)((data[dataLength - 2] << 8) | data[dataLength - 1]);
 
                             if (crcContained != crcCalculated)
                             {
