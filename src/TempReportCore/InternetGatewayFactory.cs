@@ -57,14 +57,6 @@ namespace TempReportCore
 			foreach (var g in Database.getGateways())
 			{
 				TempReport.API.RegisteredGatewayInfo gatewayInfo = new TempReport.API.RegisteredGatewayInfo();
-				lock (gateways)
-				{
-					if (gateways.ContainsKey(g.MAC))
-					{
-						var x = gateways[g.MAC];
-	
-					}
-				}
 				gatewayInfo.Mac = g.MAC;
 
 				if (string.IsNullOrEmpty(g.Name))
@@ -88,8 +80,8 @@ namespace TempReportCore
 						needToRecheck = false;
 						foreach (var kv in gateways)
 						{
-							var secs = DateTime.UtcNow.Subtract(kv.Value.LastPing).TotalMilliseconds;
-							if (secs > 60000 || secs < -300000)
+							var milliseconds = DateTime.UtcNow.Subtract(kv.Value.LastPing).TotalMilliseconds;
+							if (milliseconds > 60000 || milliseconds < -300000)
 							{
 								needToRecheck = true;
 								gateways.Remove(kv.Key);
@@ -122,9 +114,9 @@ namespace TempReportCore
 							if (Settings.CloudUrl.EndsWith("/"))
 								Settings.CloudUrl = Settings.CloudUrl.TrimEnd('/');
 
-							var MQTT_SERVER = Settings.CloudUrl.Trim();
+							var mqttServer = Settings.CloudUrl.Trim();
 							PrivateMessageTopic = "zenlavo_cloud/private/" + CloudClientID;
-							clientSub = new MqttClient(MQTT_SERVER);
+							clientSub = new MqttClient(mqttServer);
 							clientSub.MqttMsgPublishReceived += EventPublished;
 						}
 					}
@@ -236,28 +228,27 @@ namespace TempReportCore
 		{
 			if (data == null) return 0;
 
-			ushort Reg_CRC = 0xFFFF;
-			for (int Start = 0; Start < length; Start++)
+			ushort crc = 0xFFFF;
+			for (int i = 0; i < length; i++)
 			{
-				byte Mask = data[Start];
-				Reg_CRC ^= (ushort)(Mask << 8);
-				for (int _o = 0; _o < 8; _o++)
-					Reg_CRC = ((Reg_CRC & 0x8000) == 0x8000
-						? (ushort)((Reg_CRC << 1) ^ 0x1021)
-						: (ushort)(Reg_CRC << 1));
+				crc ^= (ushort)(data[i] << 8);
+				for (int bit = 0; bit < 8; bit++)
+					crc = ((crc & 0x8000) == 0x8000
+						? (ushort)((crc << 1) ^ 0x1021)
+						: (ushort)(crc << 1));
 			}
-			return Reg_CRC;
+			return crc;
 		}
 		private static List<byte> DecodeMessage(IList<byte> currentMessage)
 		{
 			var decodedMessage = new List<byte>();
-			var enum1 = currentMessage.GetEnumerator();
-			while (enum1.MoveNext())
+			var enumerator = currentMessage.GetEnumerator();
+			while (enumerator.MoveNext())
 			{
-				if (enum1.Current == 0x1B)
+				if (enumerator.Current == 0x1B)
 				{
-					enum1.MoveNext();
-					switch (enum1.Current)
+					enumerator.MoveNext();
+					switch (enumerator.Current)
 					{
 						case 0x03:
 							// do nothing. Just another EoT found
@@ -274,11 +265,11 @@ namespace TempReportCore
 							break;
 						case 0x06: // escaped "+".
 
-							decodedMessage.Add((byte)0x2B);
+							decodedMessage.Add(0x2B);
 							break;
 						case 0x07: // escaped "++".
-							decodedMessage.Add((byte)0x2B);
-							decodedMessage.Add((byte)0x2B);
+							decodedMessage.Add(0x2B);
+							decodedMessage.Add(0x2B);
 							break;
 						default:
 							return null;
@@ -286,7 +277,7 @@ namespace TempReportCore
 				}
 				else
 				{
-					decodedMessage.Add(enum1.Current);
+					decodedMessage.Add(enumerator.Current);
 				}
 			}
 			return decodedMessage;
@@ -339,17 +330,17 @@ namespace TempReportCore
 			var dataToSendWithCrc = new byte[size + 2];
 			dataToSend.CopyTo(dataToSendWithCrc);
 
-			UInt16 Reg_CRC = 0xFFFF;
-			foreach (var Mask in dataToSend)
+			UInt16 crc = 0xFFFF;
+			foreach (var b in dataToSend)
 			{
-				Reg_CRC ^= (ushort)(Mask << 8);
-				for (int _o = 0; _o < 8; _o++)
-					Reg_CRC = ((Reg_CRC & 0x8000) == 0x8000
-						? (ushort)((Reg_CRC << 1) ^ 0x1021)
-						: (ushort)(Reg_CRC << 1));
+				crc ^= (ushort)(b << 8);
+				for (int bit = 0; bit < 8; bit++)
+					crc = ((crc & 0x8000) == 0x8000
+						? (ushort)((crc << 1) ^ 0x1021)
+						: (ushort)(crc << 1));
 			}
-			dataToSendWithCrc[size] = (byte)((Reg_CRC & 0xFF00) >> 8);
-			dataToSendWithCrc[size + 1] = (byte)(Reg_CRC & 0x00FF);
+			dataToSendWithCrc[size] = (byte)((crc & 0xFF00) >> 8);
+			dataToSendWithCrc[size + 1] = (byte)(crc & 0x00FF);
 
 			clientSub.Publish(topic, dataToSendWithCrc, 2, false);
 			var receivingTopic = "zenlavo_cloud/private/" + CloudClientID + "/" + gatewayInfo.MacAddress;
