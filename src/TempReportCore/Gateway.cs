@@ -70,24 +70,24 @@ namespace TempReportCore
 
                     try
                     {
-                        Classes.DongleGetRevisionAnswer answ = sendMessage(new Classes.DongleGetRevisionRequest());
+                        Classes.DongleGetRevisionAnswer dongleRevision = sendMessage(new Classes.DongleGetRevisionRequest());
                         if (
-                            (answ.FirmwareRevision.ToInt() > 2014) ||
-                            ((answ.FirmwareRevision.ToInt() == 2014) && (answ.FirmwareBuildNumber >= 5))
+                            (dongleRevision.FirmwareRevision.ToInt() > 2014) ||
+                            ((dongleRevision.FirmwareRevision.ToInt() == 2014) && (dongleRevision.FirmwareBuildNumber >= 5))
                             )
                         {
                             Stopwatch sw = new Stopwatch();
                             sw.Start();
                             while (sw.ElapsedMilliseconds < 10000)
                             {
-                                Classes.RFTRevisionAnswer answ0 = sendMessage(new Classes.RFTRevisionRequest());
-                                if ((answ0.SINCE_RPLY > 5) && (answ0.SINCE_RQ > 5)) break;
+                                Classes.RFTRevisionAnswer rftRevision = sendMessage(new Classes.RFTRevisionRequest());
+                                if ((rftRevision.SINCE_RPLY > 5) && (rftRevision.SINCE_RQ > 5)) break;
                                 System.Threading.Thread.Sleep(rnd.Next(40) * 10);
                             }
                             sw.Stop();
                         }
                     }
-                    catch (Exception) { ; }
+                    catch (Exception) { }
                     RFPort.wakeUpNode(ref TxPower, nodeSerialID, access);
                     isBusy = false;
                 }
@@ -349,7 +349,7 @@ namespace TempReportCore
                 T s = Classes.SerializedStuct.fromBytes<T>(answer.ToArray(), 0);
                 if (s is Classes.NodeAnswerStuct)
                 {
-                    (s as Classes.NodeAnswerStuct).BatteryImpedance = (Classes.BatteryImpedance)(bat & (byte)0x0F);
+                    (s as Classes.NodeAnswerStuct).BatteryImpedance = (Classes.BatteryImpedance)(bat & 0x0F);
                 }
                 return s;
             }
@@ -404,18 +404,18 @@ namespace TempReportCore
         // Gateway management
         //--------------------------------------------------
 
-        private static GatewayFactory factory3 = new StaticIPGatewayFactory(port_OnPromtMessage);
-        private static GatewayFactory factory2 = new InternetGatewayFactory(port_OnPromtMessage);
-        private static GatewayFactory factory1 = new EthernetGatewayFactory(port_OnPromtMessage);
-        private static GatewayFactory factory0 = new USB3GatewayFactory.UsbAgregatorGatewayFactory(port_OnPromtMessage, new USBGatewayFactory.UsbGatewayFactory(port_OnPromtMessage), new USB3GatewayFactory.Usb3GatewayFactory(port_OnPromtMessage));
+        private static GatewayFactory staticIPFactory = new StaticIPGatewayFactory(port_OnPromtMessage);
+        private static GatewayFactory internetFactory = new InternetGatewayFactory(port_OnPromtMessage);
+        private static GatewayFactory ethernetFactory = new EthernetGatewayFactory(port_OnPromtMessage);
+        private static GatewayFactory usbFactory = new USB3GatewayFactory.UsbAgregatorGatewayFactory(port_OnPromtMessage, new USBGatewayFactory.UsbGatewayFactory(port_OnPromtMessage), new USB3GatewayFactory.Usb3GatewayFactory(port_OnPromtMessage));
         public static RegisteredGatewayInfo factory = null;
 
         public static IEnumerable<RegisteredGatewayInfo> GetAllGateways()
         {
-            foreach (RegisteredGatewayInfo item in factory0.GetInfo()) yield return item;
-            foreach (RegisteredGatewayInfo item in factory1.GetInfo()) yield return item;
-            foreach (RegisteredGatewayInfo item in factory2.GetInfo()) yield return item;
-            foreach (RegisteredGatewayInfo item in factory3.GetInfo()) yield return item;
+            foreach (RegisteredGatewayInfo item in usbFactory.GetInfo()) yield return item;
+            foreach (RegisteredGatewayInfo item in ethernetFactory.GetInfo()) yield return item;
+            foreach (RegisteredGatewayInfo item in internetFactory.GetInfo()) yield return item;
+            foreach (RegisteredGatewayInfo item in staticIPFactory.GetInfo()) yield return item;
         }
 
         //--------------------------------------------------
@@ -431,9 +431,9 @@ namespace TempReportCore
             lock (nonceLocker)
             {
                 nonce++;
-                if (nonce == (byte)0x00) nonce = 0x01;
-                if (nonce == (byte)0xFF) nonce = 0x01;
-                if (nonce == (byte)0x1B) nonce = 0x1C;
+                if (nonce == 0x00) nonce = 0x01;
+                if (nonce == 0xFF) nonce = 0x01;
+                if (nonce == 0x1B) nonce = 0x1C;
                 my_nonce = nonce;
             }
             lock (SendToDeviceLocker)
@@ -455,7 +455,7 @@ namespace TempReportCore
         {
             if (message == null || message.Count < 4) return;
             int code = message[0];
-            uint sid = (uint)(message[3] + message[2] * 256U + message[1] * 65536U);
+            uint sid = message[3] + message[2] * 256U + message[1] * 65536U;
             if (!TempReport.API.PlugIns.Database.IsNodeInList(sid)) return;
             if ((code == 1) || (code == 2) || (code == 8) || (code == 9) || (code == 10) || (code == 11))
             {
@@ -521,29 +521,29 @@ namespace TempReportCore
                 byte present = b[28];
                 int q = 29;
 
-                if ((present & (byte)0x40) != 0)
+                if ((present & 0x40) != 0)
                 {
                     if (q + 4 > b.Length) return;
                     report.Sensor1Type = (Classes.SensorType)b[q++];
                     report.Sensor1Format = (Classes.DataFormat)b[q++];
-                    report.Sensor1Value = (uint)(b[q++] * 256U);
+                    report.Sensor1Value = b[q++] * 256U;
                     report.Sensor1Value += b[q++];
                 }
-                if ((present & (byte)0x20) != 0)
+                if ((present & 0x20) != 0)
                 {
                     if (q + 4 > b.Length) return;
                     report.Sensor2Type = (Classes.SensorType)b[q++];
                     report.Sensor2Format = (Classes.DataFormat)b[q++];
-                    report.Sensor2Value = (uint)(b[q++] * 256U);
+                    report.Sensor2Value = b[q++] * 256U;
                     report.Sensor2Value += b[q++];
 
                 }
-                if ((present & (byte)0x10) != 0)
+                if ((present & 0x10) != 0)
                 {
                     if (q + 4 > b.Length) return;
                     report.Sensor3Type = (Classes.SensorType)b[q++];
                     report.Sensor3Format = (Classes.DataFormat)b[q++];
-                    report.Sensor3Value = (uint)(b[q++] * 256U);
+                    report.Sensor3Value = b[q++] * 256U;
                     report.Sensor3Value += b[q++];
                 }
 
@@ -590,29 +590,29 @@ namespace TempReportCore
                         d.Add((byte)((nextpid & 0x00FF0000) >> 16));
                         d.Add((byte)((nextpid & 0x0000FF00) >> 8));
                         d.Add((byte)((nextpid & 0x000000FF)));
-                        d.Add((byte)27);
-                        d.Add((byte)1);
-                        d.Add((byte)9);
+                        d.Add(27);
+                        d.Add(1);
+                        d.Add((byte)Classes.SpecialMessageType.Location);
                         foreach (byte z in Encoding.UTF8.GetBytes(node.Location))
                         {
-                            if (z == 00)
+                            if (z == 0)
                             {
-                                d.Add((byte)27);
-                                d.Add((byte)02);
+                                d.Add(27);
+                                d.Add(2);
                                 continue;
                             }
 
                             if (z == 27)
                             {
-                                d.Add((byte)27);
-                                d.Add((byte)04);
+                                d.Add(27);
+                                d.Add(4);
                                 continue;
                             }
 
                             d.Add(z);
                         }
-                        d.Add((byte)0);
-                        if (d.Count == 256) d.Add((byte)0);
+                        d.Add(0);
+                        if (d.Count == 256) d.Add(0);
                         DataLogHistory.RegisterPage(sid, ts, nextpid, d.ToArray());
                     }
                 }
@@ -665,26 +665,26 @@ namespace TempReportCore
             {
                 byte[] b = message.ToArray();
                 if (b.Length < 46) return;
-                UInt32 sn0;
-                Utilities.PICUDID2SerialNumber(b, 15, 15, out sn0);
+                UInt32 serial;
+                Utilities.PICUDID2SerialNumber(b, 15, 15, out serial);
 
                 Classes.ReadRFReportAnswer report = new Classes.ReadRFReportAnswer();
-                report.NodeSerialID = sn0;
+                report.NodeSerialID = serial;
                 report.ReportTime = DateTime.Now;
 
                 report.Sensor1Type = (Classes.SensorType)b[34];
                 report.Sensor1Format = (Classes.DataFormat)b[35];
-                report.Sensor1Value = (uint)(b[36] * 256U);
+                report.Sensor1Value = b[36] * 256U;
                 report.Sensor1Value += b[37];
 
                 report.Sensor2Type = (Classes.SensorType)b[38];
                 report.Sensor2Format = (Classes.DataFormat)b[39];
-                report.Sensor2Value = (uint)(b[40] * 256U);
+                report.Sensor2Value = b[40] * 256U;
                 report.Sensor2Value += b[41];
 
                 report.Sensor3Type = (Classes.SensorType)b[42];
                 report.Sensor3Format = (Classes.DataFormat)b[43];
-                report.Sensor3Value = (uint)(b[44] * 256U);
+                report.Sensor3Value = b[44] * 256U;
                 report.Sensor3Value += b[45];
 
                 if (OnReport != null) { try { OnReport(report); } catch { } }
@@ -730,14 +730,14 @@ namespace TempReportCore
                         buff.Add(0);
                     }
 
-                    if (buff[1] == (byte)0xE9) throw new Gateway.LowBatteryException();
-                    if (buff[1] == (byte)0xE2) throw new RFLinkBusyException();
-                    if (buff[1] == (byte)0xF1) throw new TimeoutException();
-                    if (buff[1] == (byte)0xE1)
+                    if (buff[1] == 0xE9) throw new Gateway.LowBatteryException();
+                    if (buff[1] == 0xE2) throw new RFLinkBusyException();
+                    if (buff[1] == 0xF1) throw new TimeoutException();
+                    if (buff[1] == 0xE1)
                     {
                         if (!(request is Classes.GetRFTAlarmRequest)) throw new TimeoutException();
                     }
-                    else if (buff[1] == (byte)0xE8)
+                    else if (buff[1] == 0xE8)
                     {
                         bool correct = false;
                         if (request is Classes.RunPrescriptRequest)
@@ -756,7 +756,7 @@ namespace TempReportCore
                         }
                         if(!correct) throw new TimeoutException();
                     }
-                    else if (buff[1] == (byte)0xE3) throw new ArgumentException("Dongle answer: Illegal parameters on "+request.ToString());
+                    else if (buff[1] == 0xE3) throw new ArgumentException("Dongle answer: Illegal parameters on "+request.ToString());
                     else if(buff[1] != 0)
                     {
                         if (request is Classes.GetDatalogReportRequest)
