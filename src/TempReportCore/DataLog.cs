@@ -93,13 +93,12 @@ namespace TempReportCore
 
         public DateTime? Sensor3LastMeasurementDate;
 
+        public List<int> pages = new List<int>();
+
         /// <summary>
         /// Keyed by the integer value of Sensor, each list in decode order; index n lies n
         /// intervals after the sensor's start time.
         /// </summary>
-        public List<int> pages = new List<int>();
-
-
         public Dictionary<int, List<double>> values = new Dictionary<int, List<double>>();
         private Dictionary<int, int> intervals = new Dictionary<int, int>();
         private Dictionary<int, DataFormat> dataFormats = new Dictionary<int, DataFormat>();
@@ -134,7 +133,7 @@ namespace TempReportCore
                         // Device timestamps count seconds from 2001-01-01 UTC, stored big-endian
                         // in bytes 1 to 4.
                         long dateTime = extractInt4(message, 1);
-                        DateTime result = new DateTime(2001, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc).AddSeconds((double)dateTime);
+                        DateTime result = new DateTime(2001, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc).AddSeconds(dateTime);
 
                         // Bytes 7-8 give how many seconds before the message time this sensor last
                         // measured, e.g. 300 gives the message time minus 5 minutes.
@@ -161,7 +160,7 @@ namespace TempReportCore
                         if (message[0] == (byte)SpecialMessageType.NewMissionStart)
                         {
                             long dateTime = extractInt4(message, 1);
-                            this.MissionStartDate = new DateTime(2001, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc).AddSeconds((double)dateTime);
+                            this.MissionStartDate = new DateTime(2001, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc).AddSeconds(dateTime);
 
                             // A mission start resets every sensor's start time, interval and
                             // format; bytes 5/6, 7/8, 9/10 and 11/12 hold period and format for
@@ -298,9 +297,8 @@ namespace TempReportCore
                             }
                         }
                     }
-                    // Updated per data message, so a throw later on leaves no partial count
-                    // visible to the caller; the out value is only set when the constructor
-                    // finishes.
+                    // Updated per data message; the out value is the caller's own variable, so a
+                    // throw later on leaves it at the pages read so far.
                     processedPages = m.pageNumber + 1;
                 }
             }
@@ -886,7 +884,7 @@ namespace TempReportCore
             setDataFormat(sensor, (DataFormat)message[6]);
 
             long dateTime = extractInt4(message, 1);
-            DateTime result = new DateTime(2001, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc).AddSeconds((double)dateTime);
+            DateTime result = new DateTime(2001, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc).AddSeconds(dateTime);
 
             // With no values yet, the start time stays as the mission start already set.
             if (!values.ContainsKey((int)sensor))

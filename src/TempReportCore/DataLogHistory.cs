@@ -18,8 +18,8 @@ namespace TempReportCore
             lastMeasurement = null;
             try
             {
-                int nbValidMeasures = 0;
-                DataLog rawData = new DataLog(new List<byte[]>() { data }, false, out nbValidMeasures);
+                int processedPages = 0;
+                DataLog rawData = new DataLog(new List<byte[]>() { data }, false, out processedPages);
                 if (rawData.LastMeasurementDate.HasValue)
                     lastMeasurement = rawData.LastMeasurementDate.Value.ToLocalTime();
                 if (!string.IsNullOrEmpty(rawData.Location))
@@ -40,23 +40,23 @@ namespace TempReportCore
             {
                 if (lastMeasurement.HasValue)
                 {
-                    DateTime lastLastMeasurement = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                    DateTime storedLastMeasurement = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     // When the stored value is missing or not in this format, TryParseExact sets
-                    // lastLastMeasurement to DateTime.MinValue, so any new measurement is newer.
-                    DateTime.TryParseExact(Database.getLogsParameter(serialNumber, logId, "LastMeasurement"), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out lastLastMeasurement);
+                    // storedLastMeasurement to DateTime.MinValue, so any new measurement is newer.
+                    DateTime.TryParseExact(Database.getLogsParameter(serialNumber, logId, "LastMeasurement"), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out storedLastMeasurement);
                     // Only a later measurement is written, so pages stored out of order never move
                     // LastMeasurement backwards.
-                    if (lastMeasurement > lastLastMeasurement)
+                    if (lastMeasurement > storedLastMeasurement)
                     {
-                        lastLastMeasurement = lastMeasurement.Value;
-                        string value = lastLastMeasurement.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                        storedLastMeasurement = lastMeasurement.Value;
+                        string value = storedLastMeasurement.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                         Database.setLogsParameter(serialNumber, logId, "LastMeasurement", value);
                     }
                 }
                 if (log.Location == null)
                 {
                     DateTime? missionStart = Database.getNodeDateValue(serialNumber, "MissionTimeStamp");
-                    if (missionStart != null && missionStart != null)
+                    if (missionStart != null)
                     {
                         // A log id equal to the mission start formatted as ddMMyyyyHHmmss marks
                         // the logger's current mission, e.g. 5 March 2021 14:07:09 gives

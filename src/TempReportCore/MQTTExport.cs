@@ -30,11 +30,11 @@ namespace TempReportCore
             // same page twice writes nothing.
             if (lastReading > lastExportedValue)
             {
-                int framgentsInPage = 0;
-                DataLog.getLog(new List<byte[]>() { pageData }, serial, false, out framgentsInPage);
+                int fragmentsInPage = 0;
+                DataLog.getLog(new List<byte[]>() { pageData }, serial, false, out fragmentsInPage);
 
                 // A page that splits into several fragments keeps its old mark.
-                if (framgentsInPage == 1)
+                if (fragmentsInPage == 1)
                 {
                     Database.setLogPageExportedValue("MQTT", serial, logID, pageNumber, lastReading);
                 }
