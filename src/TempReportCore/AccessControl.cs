@@ -100,8 +100,6 @@ namespace TempReportCore
             {
                 get
                 {
-                    uint serialNumber = this.serialNumber;
-
                     TempReport.API.Permissions retVal = TempReport.API.Permissions.ChangeAlarmSettings;
                     string path = Const.PasswordsRegistryKey;
                     if (DomPass == DomPass.Domain)
@@ -123,8 +121,6 @@ namespace TempReportCore
                 }
                 set
                 {
-                    uint serialNumber = this.serialNumber;
-
                     string path = Const.PasswordsRegistryKey;
 
                     if (DomPass == DomPass.Domain)
@@ -138,16 +134,16 @@ namespace TempReportCore
                 }
             }
 
-            public Password(DomPass DomPass, long ID, uint serialNumber1, ItemType type, string description1, uint passwordHash, bool IsMaster)
+            public Password(DomPass DomPass, long ID, uint serialNumber, ItemType type, string description, uint passwordHash, bool IsMaster)
             {
                 this.ID = ID;
 
                 if (DomPass == DomPass.Domain)
                     this.ID = passwordHash;
 
-                this.serialNumber = serialNumber1;
+                this.serialNumber = serialNumber;
                 this.itemType = type;
-                this.description = description1;
+                this.description = description;
                 this.passwordHash = passwordHash;
                 this.DomPass = DomPass;
                 this.IsMaster = IsMaster;
