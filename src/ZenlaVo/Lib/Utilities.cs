@@ -867,7 +867,7 @@ namespace ZenlaVo.Lib
                 // Create a new Memory Stream for our decrypted data
                 using (MemoryStream memStream = new MemoryStream())
                 {
-                    // Create a new CryptoStream using the constructor.  You must indicate logData DES decryptor from
+                    // Create a new CryptoStream using the constructor.  You must indicate a DES decryptor from
                     // the created service provider.  Also instruct this stream to write data.
                     using (CryptoStream decStream = new CryptoStream(memStream, DES.CreateDecryptor(), CryptoStreamMode.Write))
                     {
@@ -896,10 +896,10 @@ namespace ZenlaVo.Lib
         {
             if (encryptedString == null)
                 return null;
-            byte[] utfD1 = Decrypt(key, Convert.FromBase64String(encryptedString));
-            if (utfD1 == null)
+            byte[] decryptedData = Decrypt(key, Convert.FromBase64String(encryptedString));
+            if (decryptedData == null)
                 return null;
-            return UTF8Encoding.UTF8.GetString(utfD1);
+            return UTF8Encoding.UTF8.GetString(decryptedData);
         }
 
         /// <summary>
@@ -907,9 +907,9 @@ namespace ZenlaVo.Lib
         /// Encrypts the original data. Uses DESCryptoServiceProvider instance to perform the encryption/decryption.
         /// </summary>
         /// <param name="key"></param>
-        /// <param name="utfD1"></param>
+        /// <param name="plainData"></param>
         /// <returns></returns>
-        public static byte[] Encrypt(byte[] key, byte[] utfD1)
+        public static byte[] Encrypt(byte[] key, byte[] plainData)
         {
             // Create a new DES service provider
             var DES = new DESCryptoServiceProvider();
@@ -927,8 +927,8 @@ namespace ZenlaVo.Lib
 
                 using (CryptoStream encStream = new CryptoStream(memStream, DES.CreateEncryptor(), CryptoStreamMode.Write))
                 {
-                    // Let's take our utfD1 and write it to the CryptoStream.
-                    encStream.Write(utfD1, 0, utfD1.Length);
+                    // Let's take our plain data and write it to the CryptoStream.
+                    encStream.Write(plainData, 0, plainData.Length);
                     // Flush the buffer (again...this is an important step).
                     encStream.FlushFinalBlock();
                     // Close the CryptoStream...this seems to prevent a lot of 
@@ -945,7 +945,7 @@ namespace ZenlaVo.Lib
 
         public static byte[] Encrypt(byte[] key, List<string> dataToEncrypt)
         {
-            byte[] utfD1 = null;
+            byte[] plainData = null;
             using (MemoryStream buffer = new MemoryStream())
             {
                 foreach (var line in dataToEncrypt)
@@ -955,16 +955,15 @@ namespace ZenlaVo.Lib
                     buffer.WriteByte(0x0A);
                 }
                 buffer.Seek(0, SeekOrigin.Begin);
-                utfD1 = buffer.ToArray();
+                plainData = buffer.ToArray();
             }
-            return Encrypt(key, utfD1);
+            return Encrypt(key, plainData);
         }
 
         public static string Encrypt(byte[] key, string dataToEncrypt)
         {
-            Encoding utf8 = Encoding.UTF8;
-            byte[] utfD1 = utf8.GetBytes(dataToEncrypt);
-            return Convert.ToBase64String(Encrypt(key, utfD1));
+            byte[] plainData = Encoding.UTF8.GetBytes(dataToEncrypt);
+            return Convert.ToBase64String(Encrypt(key, plainData));
         }
 
         /// <summary>
