@@ -378,22 +378,22 @@ namespace TempReportCore
           e.MoveNext();
           switch (e.Current)
           {
-            case (byte)3:
+            case 3:
               break;
-            case (byte)2:
+            case 2:
               decodedMessage.Clear();
               break;
-            case (byte)4:
+            case 4:
               decodedMessage.Add(27);
               break;
-            case (byte)5:
+            case 5:
               decodedMessage.Add(27);
               decodedMessage.Add(27);
               break;
-            case (byte)6:
+            case 6:
               decodedMessage.Add(43);
               break;
-            case (byte)7:
+            case 7:
               decodedMessage.Add(43);
               decodedMessage.Add(43);
               break;
@@ -437,7 +437,7 @@ namespace TempReportCore
       {
         switch (en.Current)
         {
-          case (byte)27:
+          case 27:
             hasNext = en.MoveNext();
             if (hasNext && en.Current == 27)
             {
@@ -451,7 +451,7 @@ namespace TempReportCore
               if (hasNext) continue;
             }
             break;
-          case (byte)43:
+          case 43:
             hasNext = en.MoveNext();
             if (hasNext && en.Current == 43)
             {

@@ -16,7 +16,7 @@ namespace TempReportCore
                 using (StreamWriter w = File.AppendText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "TempReport.Exceptions.txt")))
                 {
                     w.WriteLine("---------------------------------------------------------------------------------------");
-                    w.WriteLine("Date : " + DateTime.Now.ToString()); ;
+                    w.WriteLine("Date : " + DateTime.Now.ToString());
                     w.WriteLine("Details : " + exceptionText);
                     w.WriteLine("StackTrace : " + ex.StackTrace);
                     if (ex.InnerException != null)

@@ -22,11 +22,11 @@ namespace TempReportCore
 			return Numbers.Contains(nodeSerial);
 		}
 
-		object GetEnumeratorLocker = new object();
+		object rfnodesLocker = new object();
 		public RFNode Get(UInt32 nodeSerial)
 		{
 			RFNode n = null;
-			lock (GetEnumeratorLocker)
+			lock (rfnodesLocker)
 			{
 				if (rfnodes.ContainsKey(nodeSerial))
 				{
