@@ -382,17 +382,17 @@ namespace TempReportCore
                                     bLast = 0;
                                 else if (bLast == 0x1B && b3 == 0x03)
                                 {
-                                    SpecialMessageInProgress.Add((byte)0);
+                                    SpecialMessageInProgress.Add(0);
                                     bLast = 0;
                                 }
                                 else if (bLast == 0x1B && b3 == 0x04)
                                 { bLast = 0x1B; heldFromEscape = true; }
                                 else if (bLast == 0x1B && b3 == 0x05)
-                                { SpecialMessageInProgress.Add((byte)0x1B); bLast = 0x1B; heldFromEscape = true; }
+                                { SpecialMessageInProgress.Add(0x1B); bLast = 0x1B; heldFromEscape = true; }
                                 else if (bLast == 0x1B && b3 == 0x06)
                                     bLast = 0x2B;
                                 else if (bLast == 0x1B && b3 == 0x07)
-                                { SpecialMessageInProgress.Add((byte)0x2B); bLast = 0x2B; }
+                                { SpecialMessageInProgress.Add(0x2B); bLast = 0x2B; }
                                 else
                                 {
                                     SpecialMessageInProgress.Add(bLast);
