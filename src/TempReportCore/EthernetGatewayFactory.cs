@@ -509,8 +509,8 @@ namespace TempReportCore
 
       Socket client = new Socket(gwi.IPAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
       
-      var currentCommand = dataToSend[0];
-      var currentSubCommand = dataToSend[1];
+      var nonce = dataToSend[0];
+      var command = dataToSend[1];
 
       try
       {
@@ -629,7 +629,7 @@ namespace TempReportCore
                   decoded.RemoveAt(decoded.Count - 1);
                   decoded.RemoveAt(decoded.Count - 1);
 
-                  if (decoded[0] == currentCommand && decoded[1] == currentSubCommand)
+                  if (decoded[0] == nonce && decoded[1] == command)
                   {
                     try
                     {

@@ -465,20 +465,20 @@ namespace TempReportCore
             
             // The list is never empty here because the CRC bytes were just added, so the first
             // MoveNext always succeeds.
-            List<byte>.Enumerator currentMessage = data.GetEnumerator();
-            currentMessage.MoveNext();
+            List<byte>.Enumerator enumerator = data.GetEnumerator();
+            enumerator.MoveNext();
             bool advance;
             do
             {
                 advance = true;
                 bool hasNext;
-                switch (currentMessage.Current)
+                switch (enumerator.Current)
                 {
                     // A pair of 0x1B bytes becomes ESC 05 and a single one becomes ESC 04.
                     // Example: 1B 1B 1B encodes as 1B 05 1B 04.
                     case 0x1B:
-                        hasNext = currentMessage.MoveNext();
-                        if (hasNext && currentMessage.Current == 0x1B)
+                        hasNext = enumerator.MoveNext();
+                        if (hasNext && enumerator.Current == 0x1B)
                         {
                             encodedMsg.Add(0x1B);
                             encodedMsg.Add(0x05);
@@ -495,8 +495,8 @@ namespace TempReportCore
                         break;
 
                     case 0x2B:
-                        hasNext = currentMessage.MoveNext();
-                        if (hasNext && currentMessage.Current == 0x2B)
+                        hasNext = enumerator.MoveNext();
+                        if (hasNext && enumerator.Current == 0x2B)
                         {
                             encodedMsg.Add(0x1B);
                             encodedMsg.Add(0x07);
@@ -510,10 +510,10 @@ namespace TempReportCore
                         break;
 
                     default:
-                        encodedMsg.Add(currentMessage.Current);
+                        encodedMsg.Add(enumerator.Current);
                         break;
                 } 
-            } while (!advance || currentMessage.MoveNext());
+            } while (!advance || enumerator.MoveNext());
 
             encodedMsg.Add(0x1B);
             encodedMsg.Add(0x03);
@@ -523,7 +523,8 @@ namespace TempReportCore
         }
 
         /// <summary>
-        /// Returns the reply whose first two bytes match the command, with the type byte removed.
+        /// Returns the reply whose first two bytes match the request's nonce and command, with the
+        /// nonce removed.
         /// Returns null on timeout, cancel or socket error. Throws TimeoutException if the gateway
         /// is unknown or the connect or send fails.
         /// </summary>
@@ -563,8 +564,8 @@ namespace TempReportCore
 
             Socket sock = new Socket(gi.IPAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
-            var commandType = dataToSend[0];
-            var commandCode = dataToSend[1];
+            var nonce = dataToSend[0];
+            var command = dataToSend[1];
 
             try
             {
@@ -674,7 +675,7 @@ namespace TempReportCore
                             data.RemoveAt(data.Count - 1);
                             data.RemoveAt(data.Count - 1); 
 
-                            if (data[0] == commandType && data[1] == commandCode)
+                            if (data[0] == nonce && data[1] == command)
                             {
                                 try
                                 {
